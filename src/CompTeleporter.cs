@@ -175,6 +175,8 @@ namespace RimWorldTeleporter
                     if (!pawn.IsColonist) continue;
                     // 只有正在使用传送器的pawn才会被传送（被自动引导过来的）
                     if (!teleporterUsers.Contains(pawn)) continue;
+                    // A pawn routed by another pad is left to that pad.
+                    if (pawnRoutedFrom.TryGetValue(pawn, out CompTeleporter routedBy) && routedBy != this) continue;
                     
                     if (pawn.Position == myPos || 
                         (Mathf.Abs(pawn.Position.x - myPos.x) <= 1 && Mathf.Abs(pawn.Position.z - myPos.z) <= 1))
@@ -230,8 +232,8 @@ namespace RimWorldTeleporter
                 // 站在传送器上的pawn走开取消传送
                 List<Pawn> cancelled = new List<Pawn>();
                 // A waiting pawn that leaves the square or drops out of teleporterUsers loses its
-                // countdown. Pawns are collected first and removed afterwards, because the
-                // dictionary cannot change while it is being enumerated.
+                // countdown and its routing marks. Pawns are collected first and removed afterwards,
+                // because the dictionary cannot change while it is being enumerated.
                 foreach (Pawn pawn in pawnsInTransit.Keys)
                 {
                     if (!eligiblePawns.Contains(pawn))
@@ -241,7 +243,12 @@ namespace RimWorldTeleporter
                     }
                 }
                 for (int i = 0; i < cancelled.Count; i++)
+                {
                     pawnsInTransit.Remove(cancelled[i]);
+                    pawnOriginalDest.Remove(cancelled[i]);
+                    pawnRoutedFrom.Remove(cancelled[i]);
+                    teleporterUsers.Remove(cancelled[i]);
+                }
 
                 // 更新传送计时并实际传送
                 List<Pawn> toRemove = new List<Pawn>();
@@ -275,6 +282,20 @@ namespace RimWorldTeleporter
 
                 for (int i = 0; i < toRemove.Count; i++)
                     pawnsInTransit.Remove(toRemove[i]);
+
+                // A pawn routed here that is no longer walking to the pad, because it was drafted,
+                // interrupted, killed or despawned, loses its routing marks.
+                foreach (Pawn pawn in pawnRoutedFrom.Keys.ToList())
+                {
+                    if (pawnRoutedFrom[pawn] != this || pawnsInTransit.ContainsKey(pawn)) continue;
+                    Job job = pawn.jobs?.curJob;
+                    if (!pawn.Spawned || job == null || job.def != JobDefOf.Goto || job.targetA.Cell != myPos)
+                    {
+                        pawnOriginalDest.Remove(pawn);
+                        pawnRoutedFrom.Remove(pawn);
+                        teleporterUsers.Remove(pawn);
+                    }
+                }
 
                 // 自动引导：如果是输入端且已绑定，引导经过的pawn过来
                 if (isSource && IsBound)
@@ -395,9 +416,15 @@ namespace RimWorldTeleporter
         {
             CompTeleporter target = BoundTeleporter;
             // Returning false leaves the pawn where it is; the caller then drops its countdown
-            // without starting a cooldown.
+            // without starting a cooldown. With no bound pad the pawn's routing marks are cleared
+            // too, so it is not held again.
             if (target == null)
+            {
+                pawnOriginalDest.Remove(pawn);
+                pawnRoutedFrom.Remove(pawn);
+                teleporterUsers.Remove(pawn);
                 return false;
+            }
 
             Thing targetThing = target.parent;
             if (!targetThing.Spawned || targetThing.Map == null)

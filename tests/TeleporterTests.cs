@@ -204,6 +204,32 @@ namespace RimWorldTeleporter.Tests
         }
 
         [Fact]
+        public void PawnRoutedByOnePadIsNotHeldByAnotherOnTheWay()
+        {
+            Pad(5, 5);
+            Bind(Pad(10, 5), Pad(45, 5));
+            Pawn pawn = Colonist(0, 5, false);
+            pawn.jobs.StartJob(JobMaker.MakeJob(JobDefOf.Goto, new IntVec3(48, 0, 5)));
+            Tick(200);
+            Assert.Equal(new IntVec3(48, 0, 5), pawn.Position);
+        }
+
+        [Fact]
+        public void RoutedPawnSentElsewhereBeforeReachingThePadIsRoutedAgain()
+        {
+            Pad(20, 5);
+            Bind(map.things[0], Pad(45, 5));
+            Pawn pawn = Colonist(0, 5, false);
+            pawn.jobs.StartJob(JobMaker.MakeJob(JobDefOf.Goto, new IntVec3(48, 0, 5)));
+            Tick(3);
+            pawn.jobs.StartJob(JobMaker.MakeJob(JobDefOf.Goto, new IntVec3(0, 0, 9)));
+            Tick(5);
+            pawn.jobs.StartJob(JobMaker.MakeJob(JobDefOf.Goto, new IntVec3(48, 0, 5)));
+            Tick(1);
+            Assert.Equal(2, Count("使用传送器..."));
+        }
+
+        [Fact]
         public void DetourNotShorterByMoreThanTwoIsNotRouted()
         {
             Pad(5, 5);
@@ -223,6 +249,9 @@ namespace RimWorldTeleporter.Tests
             Tick(200);
             Assert.Contains("已取消", output.ToString());
             Assert.Equal(new IntVec3(5, 0, 12), pawn.Position);
+            pawn.jobs.StartJob(JobMaker.MakeJob(JobDefOf.Goto, new IntVec3(5, 0, 0)));
+            Tick(20);
+            Assert.Equal(new IntVec3(5, 0, 0), pawn.Position);
         }
 
         [Fact]
@@ -276,14 +305,14 @@ namespace RimWorldTeleporter.Tests
         }
 
         [Fact]
-        public void DestroyedBoundPadUnbinds()
+        public void DestroyedBoundPadUnbindsAndReleasesTheWaitingPawn()
         {
-            Building_Teleporter source = Pad(5, 5);
-            Building_Teleporter target = Pad(30, 5);
-            Bind(source, target);
+            SendDrafted(out Building_Teleporter source, out Building_Teleporter target);
             target.Destroy();
             Assert.Null(source.TeleporterComp.BoundTeleporter);
             Assert.Single(Gizmos(source));
+            Tick(300);
+            Assert.DoesNotContain("Alice", source.GetInspectString());
         }
 
         [Fact]
