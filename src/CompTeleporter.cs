@@ -571,13 +571,13 @@ namespace RimWorldTeleporter
         {
             // The validator only lets the player pick a building with a teleporter comp other than
             // this pad.
-            TargetingParameters params_ = new TargetingParameters();
-            params_.canTargetBuildings = true;
-            params_.canTargetPawns = false;
-            params_.canTargetLocations = false;
-            params_.mapObjectTargetsMustBeAutoAttackable = false;
+            TargetingParameters targetingParams = new TargetingParameters();
+            targetingParams.canTargetBuildings = true;
+            targetingParams.canTargetPawns = false;
+            targetingParams.canTargetLocations = false;
+            targetingParams.mapObjectTargetsMustBeAutoAttackable = false;
 
-            params_.validator = (TargetInfo target) =>
+            targetingParams.validator = (TargetInfo target) =>
             {
                 if (target.Thing == null) return false;
                 var targetComp = target.Thing.TryGetComp<CompTeleporter>();
@@ -585,7 +585,7 @@ namespace RimWorldTeleporter
                 return true;
             };
 
-            Find.Targeter.BeginTargeting(params_, delegate (LocalTargetInfo target)
+            Find.Targeter.BeginTargeting(targetingParams, delegate (LocalTargetInfo target)
             {
                 Thing thing = target.Thing;
                 if (thing != null)
