@@ -245,9 +245,7 @@ namespace RimWorldTeleporter
                 for (int i = 0; i < cancelled.Count; i++)
                 {
                     pawnsInTransit.Remove(cancelled[i]);
-                    pawnOriginalDest.Remove(cancelled[i]);
-                    pawnRoutedFrom.Remove(cancelled[i]);
-                    teleporterUsers.Remove(cancelled[i]);
+                    ClearRoutingMarks(cancelled[i]);
                 }
 
                 // 更新传送计时并实际传送
@@ -290,11 +288,7 @@ namespace RimWorldTeleporter
                     if (pawnRoutedFrom[pawn] != this || pawnsInTransit.ContainsKey(pawn)) continue;
                     Job job = pawn.jobs?.curJob;
                     if (!pawn.Spawned || job == null || job.def != JobDefOf.Goto || job.targetA.Cell != myPos)
-                    {
-                        pawnOriginalDest.Remove(pawn);
-                        pawnRoutedFrom.Remove(pawn);
-                        teleporterUsers.Remove(pawn);
-                    }
+                        ClearRoutingMarks(pawn);
                 }
 
                 // 自动引导：如果是输入端且已绑定，引导经过的pawn过来
@@ -420,9 +414,7 @@ namespace RimWorldTeleporter
             // too, so it is not held again.
             if (target == null)
             {
-                pawnOriginalDest.Remove(pawn);
-                pawnRoutedFrom.Remove(pawn);
-                teleporterUsers.Remove(pawn);
+                ClearRoutingMarks(pawn);
                 return false;
             }
 
@@ -507,6 +499,15 @@ namespace RimWorldTeleporter
             if (teleporterUsers.Contains(pawn)) teleporterUsers.Remove(pawn);
 
             return true;
+        }
+
+        // Drops the pawn's original destination, the pad that routed it and its place in the shared
+        // user set.
+        private void ClearRoutingMarks(Pawn pawn)
+        {
+            pawnOriginalDest.Remove(pawn);
+            pawnRoutedFrom.Remove(pawn);
+            teleporterUsers.Remove(pawn);
         }
 
         // 随机找可行走格子
